@@ -11,7 +11,8 @@ using KNmHmdemBD.ServiceReference;
 
 namespace AppServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
+    // Mono's WCF sends a FaultException's own text only when exception details are included.
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class AppServer : IKNmHmdemWCF
     {
         // Records of each provider, one line of UTF-8 text a record, kept for the life of the process.
