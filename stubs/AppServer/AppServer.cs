@@ -87,9 +87,9 @@ namespace AppServer
         {
             Serve("AS_GetRecords", ProviderName, Count, CommandText, Params);
             // CommandText selects the records that contain it; OwnerData describes the Params received.
-            var records = Records(ProviderName).Where(r => r.Contains(CommandText));
-            if (Count > 0) records = records.Take(Count);
-            RecsOut = records.Count();
+            var matching = Records(ProviderName).Where(r => r.Contains(CommandText));
+            var records = (Count > 0 ? matching.Take(Count) : matching).ToList();
+            RecsOut = records.Count;
             OwnerData = Describe(Params);
             return Encoding.UTF8.GetBytes(string.Join("\n", records));
         }
