@@ -30,11 +30,11 @@ namespace KNmHmdemBD.Tests
 
         public void Dispose() => host.Abort();
 
-        private KNmHmdem Connect(string user = "ana", string password = "secreto")
+        private KNmHmdem Connect(string user = "ana")
         {
             var server = new KNmHmdem();
             server.Set_Appserver("localhost", port.ToString());
-            Assert.Equal(0, server.ProgramLogin(new object[] { user, password }, out _, out _));
+            Assert.Equal(0, server.ProgramLogin(new object[] { user, "secreto" }, out _, out _));
             return server;
         }
 
