@@ -84,13 +84,11 @@ namespace KNmHmdemBD
                     return System.DBNull.Value;
                 return AS_ApplyUpdates;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
-                    return System.DBNull.Value;
-                return AS_ApplyUpdates;
+                // The server may have applied the Delta before the reply timed out, so it is not
+                // resent.
+                throw new COMException(e.GetType().FullName + this.Message);
             }
             catch (Exception e)
             {
@@ -495,8 +493,8 @@ namespace KNmHmdemBD
         }
 
         /// <summary>
-        /// Reconnects and retries once on both communication failures and timeouts. The retry
-        /// re-executes the same statement on the new session.
+        /// Reconnects and retries once on communication failures. A timeout is reported, not
+        /// retried, because the statement may have run before the reply timed out.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -526,16 +524,9 @@ namespace KNmHmdemBD
                 pDataOUT=Valores_OUT;
                 return Valor;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-
-
-                Object[] values = (Object[])pDataIN;
-                Object[] Valores_OUT;
-                int Valor = com.EjecutarSQL(values, out Valores_OUT, out pStError);
-                pDataOUT = Valores_OUT;
-                return Valor;
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -16,6 +16,7 @@ namespace KNmHmdemBD.Tests
     public class KNmHmdemTests : IDisposable
     {
         private const string Inactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private static readonly FieldInfo Channel = typeof(KNmHmdem).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly int port;
         private ServiceHost host;
 
@@ -158,7 +159,6 @@ namespace KNmHmdemBD.Tests
             object parameters = "";
             server.AS_GetRecords("cargos", -1, out int count, 0, "", ref parameters, ref owner);
             Assert.Equal(1, count);
-            LoseConnection();
             Assert.Equal(0, server.EjecutarSQL(new object[] { "SELECT 1" }, out object rows, out _));
             Assert.Equal(new object[] { "luis", "", "SELECT 1" }, rows);
         }
@@ -185,8 +185,34 @@ namespace KNmHmdemBD.Tests
             server.Set_Appserver("localhost", port.ToString());
             server.ProgramLogin(new object[] { "ana", "" }, out _, out _);
             LoseConnection();
-            var e = Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "SELECT 1" }, out _, out _));
+            object parameters = "", owner = null;
+            var e = Assert.Throws<COMException>(() => server.AS_GetRecords("cargos", -1, out _, 0, "", ref parameters, ref owner));
             Assert.Equal("Usuario o clave vacíos", e.Message);
+        }
+
+        [Fact]
+        public void ReplyTimeout_OfAnUpdateOrAStatement_IsReportedWithoutResendingIt()
+        {
+            var server = Connect();
+            var channel = (IKNmHmdemWCF)Channel.GetValue(server);
+            // The update reaches the server and is applied, then its reply times out; so does the statement's.
+            var slow = Substitute.For<IKNmHmdemWCF, IClientChannel>();
+            object owner = null;
+            slow.WhenForAnyArgs(c => c.AS_ApplyUpdates(null, null, 0, out _, ref owner)).Do(c =>
+            {
+                channel.AS_ApplyUpdates((string)c[0], c[1], (int)c[2], out _, ref owner);
+                throw new TimeoutException();
+            });
+            slow.WhenForAnyArgs(c => c.EjecutarSQL(null, out _, out _)).Do(c => throw new TimeoutException());
+            Channel.SetValue(server, slow);
+
+            var e = Assert.Throws<COMException>(() => server.AS_ApplyUpdates("ventas", Encoding.UTF8.GetBytes("1;x\n"), -1, out _, ref owner));
+            Assert.Equal("System.TimeoutException" + Inactividad, e.Message);
+            e = Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT" }, out _, out _));
+            Assert.Equal("System.TimeoutException  " + Inactividad, e.Message);
+            object parameters = "";
+            Connect().AS_GetRecords("ventas", -1, out int count, 0, "", ref parameters, ref owner);
+            Assert.Equal(1, count);
         }
 
         [Fact]
@@ -199,7 +225,7 @@ namespace KNmHmdemBD.Tests
             // Mono's channels stay Opened after a lost connection, so a faulted channel is put in place.
             var faulted = Substitute.For<IKNmHmdemWCF, IClientChannel>();
             ((IClientChannel)faulted).State.Returns(CommunicationState.Faulted);
-            typeof(KNmHmdem).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, faulted);
+            Channel.SetValue(server, faulted);
             server.Dispose();
             ((IClientChannel)faulted).Received().Abort();
             ((IClientChannel)faulted).DidNotReceive().Close();
