@@ -53,7 +53,8 @@ namespace KNmHmdemBD
         {
            g_valueA = valueA;
            g_valueB = valueB;
-           // Replaces the channel without closing the previous one.
+           // Aborts the previous channel, which a reconnect finds broken, before replacing it.
+           if (this.com != null) ((IClientChannel)this.com).Abort();
            this.com = new ServiceWrapper<IKNmHmdemWCF>(valueA, valueB).Channel;
         }
 
@@ -538,7 +539,8 @@ namespace KNmHmdemBD
         {
         }
         /// <summary>
-        /// Close on a faulted channel throws, so a faulted channel is aborted instead.
+        /// Close on a faulted channel throws, so a faulted channel is aborted instead, and so is a
+        /// channel whose Close fails.
         /// </summary>
         public void Dispose()
         {
@@ -552,7 +554,15 @@ namespace KNmHmdemBD
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    try
+                    {
+                        ((IClientChannel)com).Close();
+                    }
+                    catch
+                    {
+                        ((IClientChannel)com).Abort();
+                        throw;
+                    }
                 }
             }
         }

@@ -15,6 +15,8 @@ namespace KactusDiscovery
             var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
                 new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
+            // The factory serves this channel alone, so it is released when the channel closes or aborts.
+            ((ICommunicationObject)Channel).Closed += (sender, e) => factory.Abort();
         }
     }
 }
