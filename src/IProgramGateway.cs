@@ -14,7 +14,7 @@ namespace KNmHmdemBD
         /// Must be called before any other member. It creates the channel that every call uses, and
         /// the values are kept so a reconnect can rebuild that channel.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);

@@ -28,8 +28,8 @@ namespace KNmHmdemBD
         private Object g_data_in;
         private Object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KNmHmdem()
         {
@@ -42,20 +42,20 @@ namespace KNmHmdemBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // A result of 1 means the replayed login was rejected. A communication failure during
             // the replay returns 0 instead, so the caller still retries once on the new channel.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-           g_valueA = valueA;
-           g_valueB = valueB;
+           g_host = host;
+           g_port = port;
            // Aborts the previous channel, which a reconnect finds broken, before replacing it.
            if (this.com != null) ((IClientChannel)this.com).Abort();
-           this.com = new ServiceWrapper<IKNmHmdemWCF>(valueA, valueB).Channel;
+           this.com = new ServiceWrapper<IKNmHmdemWCF>(host, port).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
