@@ -23,7 +23,7 @@ namespace KNmHmdemBD
         /// Appended to the exception type name when a communication failure or timeout is reported
         /// instead of retried.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         private IKNmHmdemWCF com;
         private Object g_data_in;
         private Object g_data_out;
@@ -89,7 +89,7 @@ namespace KNmHmdemBD
             {
                 // The server may have applied the Delta before the reply timed out, so it is not
                 // resent.
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -171,7 +171,7 @@ namespace KNmHmdemBD
             {
                 // The message is the exception type name followed directly by the inactivity text,
                 // with no separator.
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -196,7 +196,7 @@ namespace KNmHmdemBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -220,7 +220,7 @@ namespace KNmHmdemBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -246,7 +246,7 @@ namespace KNmHmdemBD
 
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -273,7 +273,7 @@ namespace KNmHmdemBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -349,11 +349,11 @@ namespace KNmHmdemBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + this.Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -375,11 +375,11 @@ namespace KNmHmdemBD
             catch (CommunicationException e)
             {
                 // The message joins the exception type and the text with two spaces.
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -401,11 +401,11 @@ namespace KNmHmdemBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -431,11 +431,11 @@ namespace KNmHmdemBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -456,11 +456,11 @@ namespace KNmHmdemBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -481,11 +481,11 @@ namespace KNmHmdemBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -527,7 +527,7 @@ namespace KNmHmdemBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
