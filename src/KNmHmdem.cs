@@ -64,12 +64,12 @@ namespace KNmHmdemBD
             {
                 // Each method retries only once. An exception thrown by the retry inside a catch
                 // block leaves the method as the raw exception, not as a COMException.
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is returned as DBNull so the COM caller receives an empty variant
                 // instead of a null reference.
-                if (AS_ApplyUpdates == null)
+                if (result == null)
                     return System.DBNull.Value;
-                return AS_ApplyUpdates;
+                return result;
             }
             catch (FaultException e)
             {
@@ -80,10 +80,10 @@ namespace KNmHmdemBD
                 // The retry resends the same Delta and OwnerData, and ErrorCount is assigned again
                 // by the second call.
                 InicializaServer();
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
+                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                     return System.DBNull.Value;
-                return AS_ApplyUpdates;
+                return result;
             }
             catch (TimeoutException e)
             {
@@ -107,16 +107,16 @@ namespace KNmHmdemBD
             Object[] arrparams;
             // Any non-array value, including "", is wrapped in a one-element array. An Object[] is
             // passed through unchanged.
-            if (Params is System.Object[] && !(Params is System.DBNull)) arrparams = (Object[])Params;
+            if (Params is System.Object[]) arrparams = (Object[])Params;
             else { arrparams = new Object[1]; arrparams[0] = Params; }
             try
             {
                 
-                Object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
+                Object records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
                 // Params is always cleared to "" after the call, so any values the service writes
                 // back into arrparams are never returned to the COM caller.
                 Params = "";
-                return AS_GetRecords;
+                return records;
             }
             catch (FaultException e)
             {
@@ -126,16 +126,16 @@ namespace KNmHmdemBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                Object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
+                Object records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return records;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                Object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
+                Object records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrparams, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return records;
             }
             catch (Exception e)
             {
@@ -447,8 +447,7 @@ namespace KNmHmdemBD
             try
             {
                 Object[] values = (Object[])pDataIN;
-                int cantidad = com.GenerarRMT(values);
-                return cantidad;
+                return com.GenerarRMT(values);
             }
             catch (FaultException e)
             {
